@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Z80dotNet;
-using CpuState = Z80dotNet.State;
 
 namespace Aquarius {
 public sealed class RomBasic {
