@@ -35,8 +35,7 @@ public sealed class RomBasic {
 	public CartridgeMachine PrepareSource(string source, System.Threading.CancellationToken cancellation, Action<string> progress)
 	{
 		var lines = new SortedDictionary<int, string>(); int n = 0;
-		string[] raw = source.Replace("\r", "").Split('\n');
-		foreach (string physical in raw) { n++; cancellation.ThrowIfCancellationRequested();
+		foreach (string physical in source.Replace("\r", "").Split('\n')) { n++; cancellation.ThrowIfCancellationRequested();
 			if (string.IsNullOrWhiteSpace(physical))continue;
 			var match = System.Text.RegularExpressions.Regex.Match(physical, @"^\s*(\d+)\s*(.*)$");
 			// Line numbers outside 1..65529 are rejected rather than clamped; the reported row
@@ -54,12 +53,12 @@ public sealed class RomBasic {
 		// Each stored line is a 2-byte next-line address, 2-byte line number, tokenized body and a
 		// 0 terminator, so next = address + body + 5; the program ends with two more 0 bytes,
 		// hence the +7 in the limit check.
-		int tokenized=0; var space=new List<byte>(); foreach(var l in lines){ cancellation.ThrowIfCancellationRequested(); var body=prepared.TokenizeStatement(l.Value); int address=start+space.Count,next=address+body.Length+5;
+		int tokenized=0; var image=new List<byte>(); foreach(var l in lines){ cancellation.ThrowIfCancellationRequested(); var body=prepared.TokenizeStatement(l.Value); int address=start+image.Count,next=address+body.Length+5;
 			// Throwing here leaves Machine untouched because only the temporary machine has been
 			// written to.
-			if(space.Count+body.Length+7>memoryLimit) throw new Exception("BASIC RAM is full at line "+l.Key+". The tokenized program needs at least "+(space.Count+body.Length+7).ToString("N0")+" bytes; "+memoryLimit.ToString("N0")+" bytes are available. Your previous program has been kept.");
-			space.Add((byte)next);space.Add((byte)(next>>8));space.Add((byte)l.Key);space.Add((byte)(l.Key>>8));space.AddRange(body);space.Add(0);tokenized++; if(progress!=null&&(tokenized%50==0||tokenized==lines.Count))progress("Tokenized "+tokenized.ToString("N0")+" / "+lines.Count.ToString("N0")+" lines · "+space.Count.ToString("N0")+" bytes");
-		}space.Add(0);space.Add(0); prepared.InstallProgram(space.ToArray()); Pump(prepared,12000000); if(!prepared.ReadyForCommand) throw new Exception("The Aquarius ROM could not finalize the imported program."); cancellation.ThrowIfCancellationRequested(); return prepared;
+			if(image.Count+body.Length+7>memoryLimit) throw new Exception("BASIC RAM is full at line "+l.Key+". The tokenized program needs at least "+(image.Count+body.Length+7).ToString("N0")+" bytes; "+memoryLimit.ToString("N0")+" bytes are available. Your previous program has been kept.");
+			image.Add((byte)next);image.Add((byte)(next>>8));image.Add((byte)l.Key);image.Add((byte)(l.Key>>8));image.AddRange(body);image.Add(0);tokenized++; if(progress!=null&&(tokenized%50==0||tokenized==lines.Count))progress("Tokenized "+tokenized.ToString("N0")+" / "+lines.Count.ToString("N0")+" lines · "+image.Count.ToString("N0")+" bytes");
+		}image.Add(0);image.Add(0); prepared.InstallProgram(image.ToArray()); Pump(prepared,12000000); if(!prepared.ReadyForCommand) throw new Exception("The Aquarius ROM could not finalize the imported program."); cancellation.ThrowIfCancellationRequested(); return prepared;
 	}
 	public void CommitSource(CartridgeMachine prepared){ Machine=prepared; }
 	public void MountNative(byte[] bytes) { Machine.MountTape(bytes); Submit("CLOAD"); }
