@@ -7,7 +7,7 @@ using Z80dotNet;
 namespace Aquarius {
 // The emulated computer: keys are fed at the ROM's KEYCHK routine, the cassette is on port $FC.
 public sealed class CartridgeMachine {
-	const int KeyCheck = 0x1e80, KeyWait = 0x1a33, Ready = 0x0402, TopMemory = 0x384b, LineNumber = 0x384d, ProgramStart = 0x384f;
+	internal const int KeyCheck = 0x1e80, KeyWait = 0x1a33, Ready = 0x0402, TopMemory = 0x384b, LineNumber = 0x384d, ProgramStart = 0x384f;
 	static readonly string[] Keywords = "END FOR NEXT DATA INPUT DIM READ LET GOTO RUN IF RESTORE GOSUB RETURN REM STOP ON LPRINT COPY DEF POKE PRINT CONT LIST LLIST CLEAR CLOAD CSAVE PSET PRESET SOUND NEW TAB( TO FN SPC( INKEY$ THEN NOT STEP + - * / ^ AND OR > = < SGN INT ABS USR FRE LPOS POS SQR RND LOG EXP COS SIN TAN ATN PEEK LEN STR$ VAL ASC CHR$ LEFT$ RIGHT$ MID$ POINT".Split(' ');
 	// One cycle of the cassette's square wave in T-states: 1800 Hz for a 1 bit, 900 Hz for a 0 bit.
 	const double One = 3579545 / 1800.0, Zero = 3579545 / 900.0;

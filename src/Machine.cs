@@ -14,10 +14,10 @@ public sealed class RomBasic {
 	/// Free subtracts a 100-byte margin, the same one PrepareSource uses for memoryLimit, and is
 	/// clamped so it never goes negative.
 	/// </summary>
-	public int Free { get { return Math.Max(0, Machine.Word(0x384b) - Machine.Word(0x38d6) - 100); } }
+	public int Free { get { return Math.Max(0, Machine.Word(CartridgeMachine.TopMemory) - Machine.Word(0x38d6) - 100); } }
 	public bool Running { get { return !Machine.ReadyForCommand; } }
 	public bool Waiting { get { return Machine.AtLineInput && !Machine.ReadyForCommand; } }
-	public int CurrentLine { get { return Machine.Word(0x384d); } }
+	public int CurrentLine { get { return Machine.Word(CartridgeMachine.LineNumber); } }
 	/// <summary>
 	/// Boot replaces the machine outright, dropping any loaded program, and sends a carriage return
 	/// to get past the startup prompt.
@@ -49,7 +49,7 @@ public sealed class RomBasic {
 		// Tokenize and install on a temporary machine; the current one is
 		// only replaced once the whole program has been accepted by the ROM.
 		var prepared=Create(); prepared.QueueText("\r",true); Pump(prepared,12000000); if(!prepared.ReadyForCommand) throw new Exception("The Aquarius ROM did not initialize.");
-		int start=prepared.Word(0x384f), memoryLimit=prepared.Word(0x384b)-start-100;
+		int start=prepared.Word(CartridgeMachine.ProgramStart), memoryLimit=prepared.Word(CartridgeMachine.TopMemory)-start-100;
 		// Each stored line is a 2-byte next-line address, 2-byte line number, tokenized body and a
 		// 0 terminator, so next = address + body + 5; the program ends with two more 0 bytes,
 		// hence the +7 in the limit check.
