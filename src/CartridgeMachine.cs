@@ -45,17 +45,19 @@ public sealed class CartridgeMachine {
 	{
 		var body = new List<byte>(); bool quoted = false, rem = false, data = false;
 		for (int i = 0; i < text.Length; i++) { char c = text[i]; int k = -1;
-			if (c == '"') quoted = !quoted; else if (!quoted && !rem) { if (c == ':') data = false; else if (!data) k = c == '?' ? 21 : Array.FindIndex(Keywords, w => string.CompareOrdinal(text, i, w, 0, w.Length) == 0); }
+			if (!Literal(c, ref quoted, ref rem, ref data)) k = c == '?' ? 21 : Array.FindIndex(Keywords, w => string.CompareOrdinal(text, i, w, 0, w.Length) == 0);
 			if (k < 0) { body.Add((byte)c); continue; }
 			body.Add((byte)(0x80 + k)); if (c != '?') i += Keywords[k].Length - 1; rem |= k == 14; data |= k == 3;
 		}
 		return body.ToArray();
 	}
+	// Keywords count outside quotes, not after REM, and after DATA only from the next ':' on.
+	static bool Literal(int c, ref bool quoted, ref bool rem, ref bool data) { if (c == '"') quoted = !quoted; else if (!quoted && !rem) { if (c == ':') data = false; else return data; } return true; }
 	public string BasicSource { get {
 		var lines = new List<string>();
 		for (int a = Word(ProgramStart); Word(a) != 0; a = Word(a)) { var s = new StringBuilder(Word(a + 2) + " "); bool quoted = false, rem = false, data = false;
 			for (int p = a + 4; Read(p) != 0; p++) { int b = Read(p);
-				if (b == '"') quoted = !quoted; else if (!quoted && !rem) { if (b == ':') data = false; else if (!data && b >= 0x80 && b - 0x80 < Keywords.Length) { s.Append(Keywords[b - 0x80]); rem |= b == 0x8e; data |= b == 0x83; continue; } }
+				if (!Literal(b, ref quoted, ref rem, ref data) && b >= 0x80 && b - 0x80 < Keywords.Length) { s.Append(Keywords[b - 0x80]); rem |= b == 0x8e; data |= b == 0x83; continue; }
 				s.Append((char)b);
 			}
 			lines.Add(s.ToString());
